@@ -126,7 +126,6 @@ namespace VelroNor
                     Autodesk.AutoCAD.DatabaseServices.ObjectIdCollection objIds = new ObjectIdCollection();
 
                     Document aecDoc = Application.DocumentManager.MdiActiveDocument;
-                    Editor ed = aecDoc.Editor;
                     Database aecDB = aecDoc.Database;
                     Transaction myT = aecDB.TransactionManager.StartTransaction();
                     try
@@ -235,7 +234,6 @@ namespace VelroNor
                 if ((sVPH != "") & bIsViewTarget & bIsViewDirection & dCustomScale != 0)
                 {
                     Document aecDoc = Application.DocumentManager.MdiActiveDocument;
-                    Editor ed = aecDoc.Editor;
                     Database aecDB = aecDoc.Database;
                     Transaction myT = aecDB.TransactionManager.StartTransaction();
                     try
@@ -423,7 +421,6 @@ namespace VelroNor
                 if ((sVPH != "") & bIsOrigin)
                 {
                     Document aecDoc = Application.DocumentManager.MdiActiveDocument;
-                    Editor ed = aecDoc.Editor;
                     Database db = aecDoc.Database;
                     Transaction tr = db.TransactionManager.StartTransaction();
 
