@@ -123,7 +123,7 @@ namespace VelroNor
                 // Do the work
                 if ((sVPH != "") & (bHasLayers))
                 {
-                    Autodesk.AutoCAD.DatabaseServices.ObjectIdCollection objIds = new ObjectIdCollection();
+                    ObjectIdCollection objIds = new ObjectIdCollection();
 
                     Document aecDoc = Application.DocumentManager.MdiActiveDocument;
                     Database aecDB = aecDoc.Database;
@@ -132,8 +132,7 @@ namespace VelroNor
                     {
                         // Turn the layer names in the comma separated string into an ObjectIdCollection and a comma delimited string of translated layers.
                         string[] layersSplit = sLayersCommaSeparated.Split(',');
-                        ObjectId occid = aecDB.LayerTableId;
-                        LayerTable layers = (LayerTable)myT.GetObject(occid, OpenMode.ForRead);
+                        LayerTable layers = (LayerTable)myT.GetObject(aecDB.LayerTableId, OpenMode.ForRead);
 
                         foreach (string l in layersSplit)
                         {
@@ -141,8 +140,7 @@ namespace VelroNor
                             // skipped silently.
                             if (l != "" && layers.Has(l))
                             {
-                                ObjectId occ_id = layers[l];
-                                objIds.Add(occ_id);
+                                objIds.Add(layers[l]);
                                 if (sTranslatedLayers != "") { sTranslatedLayers = sTranslatedLayers + "," + l; } // Add successful layer.
                                 else { sTranslatedLayers = l; } // add first successful layer
                             }
@@ -438,8 +436,7 @@ namespace VelroNor
                         // CustomScale maps model units to paper units, and scaling about the
                         // viewport's paper-space CenterPoint keeps that point fixed.
                         Matrix3d matScale = Matrix3d.Scaling(vp.CustomScale, vp.CenterPoint);
-                        Point3d ptTemp2 = new Point3d(vp.ViewCenter.X, vp.ViewCenter.Y, 0);
-                        Matrix3d matDisplacement = Matrix3d.Displacement(ptTemp2.GetVectorTo(vp.CenterPoint));
+                        Matrix3d matDisplacement = Matrix3d.Displacement(new Point3d(vp.ViewCenter.X, vp.ViewCenter.Y, 0).GetVectorTo(vp.CenterPoint));
                         // The displacement applies first and the scaling second. For example, with
                         // ViewCenter (10,5), CenterPoint (100,50) and CustomScale 0.5, the display
                         // point (12,5) moves to (102,50) and then scales about (100,50) to
