@@ -283,7 +283,7 @@ namespace VelroNor
             Point3d XAxis = new Point3d(1, 0, 0);
             Point3d YAxis = new Point3d(0, 1, 0);
             Point3d ZAxis = new Point3d(0, 0, 1);
-            int iArgumentCounter = 0;
+            int iPointCount = 0;
             if (rbArgs != null)
             {
                 // snatch parameters
@@ -299,22 +299,22 @@ namespace VelroNor
                         Origin = (Point3d)tvArg.Value;
                         // The counter only reaches 4 when points sit at all four positions after
                         // the handle, so the defaults above never reach the matrix.
-                        iArgumentCounter = iArgumentCounter + 1;
+                        iPointCount = iPointCount + 1;
                     }
                     if ((tvArg.TypeCode == (short)(LispDataType.Point3d)) & iArgCount == 2)
                     {
                         XAxis = (Point3d)tvArg.Value;
-                        iArgumentCounter = iArgumentCounter + 1;
+                        iPointCount = iPointCount + 1;
                     }
                     if ((tvArg.TypeCode == (short)(LispDataType.Point3d)) & iArgCount == 3)
                     {
                         YAxis = (Point3d)tvArg.Value;
-                        iArgumentCounter = iArgumentCounter + 1;
+                        iPointCount = iPointCount + 1;
                     }
                     if ((tvArg.TypeCode == (short)(LispDataType.Point3d)) & iArgCount == 4)
                     {
                         ZAxis = (Point3d)tvArg.Value;
-                        iArgumentCounter = iArgumentCounter + 1;
+                        iPointCount = iPointCount + 1;
                     }
                     iArgCount = iArgCount + 1;
                 }
@@ -322,7 +322,7 @@ namespace VelroNor
                 // TILEMODE 0 means a layout tab is active. In model space the function returns nil
                 // without opening anything.
                 int iTILEMODE = Convert.ToInt32(Application.GetSystemVariable("TILEMODE"));
-                if ((sVPH != "") & (iArgumentCounter == 4) & (iTILEMODE == 0))
+                if ((sVPH != "") & (iPointCount == 4) & (iTILEMODE == 0))
                 {
                     Document aecDoc = Application.DocumentManager.MdiActiveDocument;
                     Editor ed = aecDoc.Editor;
@@ -397,8 +397,8 @@ namespace VelroNor
             // The Point value arrived as a 3dpoint
             TypedValue tv = new TypedValue((int)LispDataType.Nil);
             string sVPH = "";
-            Point3d Origin = new Point3d(0, 0, 0);
-            bool bIsOrigin = false;
+            Point3d pt3WorldPoint = new Point3d(0, 0, 0);
+            bool bIsWorldPoint = false;
             if (rbArgs != null)
             {
                 // snatch parameters
@@ -411,12 +411,12 @@ namespace VelroNor
                     }
                     if ((tvArg.TypeCode == (short)(LispDataType.Point3d)) & iArgCount == 1)
                     {
-                        Origin = (Point3d)tvArg.Value;
-                        bIsOrigin = true;
+                        pt3WorldPoint = (Point3d)tvArg.Value;
+                        bIsWorldPoint = true;
                     }
                     iArgCount = iArgCount + 1;
                 }
-                if ((sVPH != "") & bIsOrigin)
+                if ((sVPH != "") & bIsWorldPoint)
                 {
                     Document aecDoc = Application.DocumentManager.MdiActiveDocument;
                     Database db = aecDoc.Database;
@@ -431,7 +431,7 @@ namespace VelroNor
                         // This is the same world-to-display matrix that AEM-VPViewChange uses to
                         // place ViewCenter, so the two functions agree on coordinates.
                         matWCS2DCS = matWCS2DCS * Matrix3d.Displacement(vp.ViewTarget.GetAsVector().Negate()) * Matrix3d.Rotation(vp.TwistAngle, vp.ViewDirection, vp.ViewTarget);
-                        Point3d ptTemp = Origin.TransformBy(matWCS2DCS);
+                        Point3d ptTemp = pt3WorldPoint.TransformBy(matWCS2DCS);
 
                         // CustomScale maps model units to paper units, and scaling about the
                         // viewport's paper-space CenterPoint keeps that point fixed.
